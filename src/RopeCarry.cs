@@ -152,7 +152,7 @@ namespace Ziplines
             {
                 return false;
             }
-            GameObject rope = ZiplineRope.Spawn(FromPoint, anchor.RopePoint);
+            ZiplineRope rope = ZiplineRope.Spawn(FromPoint, anchor.RopePoint);
             if (rope == null)
             {
                 ZiplinesPlugin.Say(player, "The rope could not be tied (see the BepInEx log)",
