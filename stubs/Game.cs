@@ -199,6 +199,8 @@ public class ZoneSystem : MonoBehaviour
     public float m_waterLevel = 30f;
     // The height of the flat ground everywhere; the host sets it.
     public float m_groundHeight = 32f;
+    // How far up a body steps onto something solid that it stands against.
+    private const float StepHeight = 0.3f;
 
     public static ZoneSystem instance { get; private set; }
 
@@ -212,9 +214,21 @@ public class ZoneSystem : MonoBehaviour
         instance = null;
     }
 
+    // The ground, or the top of something solid standing on it (a piece, a rock) under the point, if
+    // that top is not above it.
     public bool GetSolidHeight(Vector3 p, out float height, int terrainMask)
     {
         height = m_groundHeight;
+        foreach (Collider collider in FindObjectsOfType<Collider>())
+        {
+            Bounds box = collider.bounds;
+            if (collider.enabled && !collider.isTrigger && collider.GetComponentInParent<Character>() == null &&
+                box.max.y > height && box.max.y <= p.y + StepHeight &&
+                p.x >= box.min.x && p.x <= box.max.x && p.z >= box.min.z && p.z <= box.max.z)
+            {
+                height = box.max.y;
+            }
+        }
         return true;
     }
 
@@ -548,7 +562,12 @@ public class Character : MonoBehaviour
 
     protected virtual bool IsFree() => true;
 
-    private static float GroundHeight() => ZoneSystem.instance != null ? ZoneSystem.instance.m_groundHeight : 0f;
+    private float GroundHeight()
+    {
+        float height = 0f;
+        ZoneSystem.instance?.GetSolidHeight(transform.position, out height, 0);
+        return height;
+    }
 
     public bool IsDead() => m_health <= 0f;
 
