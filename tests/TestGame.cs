@@ -42,6 +42,11 @@ namespace Ziplines.Tests
         public Player Player => Host.Player;
         public string Shown => m_console.ToString();
 
+        // What the player was shown, oldest first.
+        public string[] Messages => Shown.Split('\n').Select(l => l.TrimEnd()).Where(l => l.StartsWith("[TopLeft] ") || l.StartsWith("[Center] ")).ToArray();
+
+        public string LastMessage => Messages.LastOrDefault();
+
         public string Log
         {
             get
@@ -56,10 +61,10 @@ namespace Ziplines.Tests
 
         public ZiplineAnchor Anchor(string name) => Host.Post(name).GetComponent<ZiplineAnchor>();
 
-        // Two posts 40 m apart, A 8 m higher, and a rope tied from A to B.
+        // Two posts 40 m apart, A on a ledge 8 m higher, and a rope tied from A to B.
         public void TiedPosts()
         {
-            Run("post A 0 40 0", "post B 40 32 0", "at 1 40 1", "alt A", "at 39 32 1", "alt B");
+            Run("wall 0 36 0 10 8 10", "post A 0 40 0", "post B 40 32 0", "at 1 40 1", "alt A", "at 39 32 1", "alt B");
         }
 
         // Standing by A, looking along the rope, then on it.
