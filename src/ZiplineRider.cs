@@ -690,7 +690,7 @@ namespace Ziplines
             if (anchor == null || ZoneSystem.instance == null) return false;
 
             // Horizontal direction from the post away from the rope.
-            Vector3 outward = other - end; outward.y = 0f;
+            Vector3 outward = end - other; outward.y = 0f;
             outward = outward.sqrMagnitude > 1e-4f ? outward.normalized : Vector3.forward;
 
             // The lowest point of the post's solid colliders.
