@@ -221,7 +221,13 @@ namespace Ziplines.Example
                     result = a[2] + " = " + entry.GetSerializedValue();
                     break;
                 case "sync":
-                    SynchronizationManager.ReceiveHostValues(Plugin.Config, new Dictionary<ConfigDefinition, string> { { new ConfigDefinition(a[1], a[2]), a[3] } });
+                    // One or more settings, as section, key and value each, arrive together.
+                    var values = new Dictionary<ConfigDefinition, string>();
+                    for (int i = 1; i + 2 < a.Length; i += 3)
+                    {
+                        values[new ConfigDefinition(a[i], a[i + 1])] = a[i + 2];
+                    }
+                    SynchronizationManager.ReceiveHostValues(Plugin.Config, values);
                     break;
                 case "kill":
                     Player.SetHealth(0f);

@@ -102,10 +102,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -116,7 +112,7 @@ namespace BepInEx.Configuration
         private readonly T m_min;
         private readonly T m_max;
 
-        public AcceptableValueRange(T min, T max) : base(typeof(T))
+        public AcceptableValueRange(T min, T max)
         {
             m_min = min;
             m_max = max;
@@ -141,7 +137,7 @@ namespace BepInEx.Configuration
     {
         private readonly T[] m_values;
 
-        public AcceptableValueList(params T[] values) : base(typeof(T))
+        public AcceptableValueList(params T[] values)
         {
             m_values = values;
         }
@@ -443,10 +439,8 @@ namespace BepInEx.Logging
                 listener.LogEvent(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

@@ -307,8 +307,6 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
-    public string m_category = "";
-    public string m_craftingStation = "";
     public Requirement[] m_resources = new Requirement[0];
 }
 
@@ -505,12 +503,13 @@ public class Character : MonoBehaviour
     protected Rigidbody m_body;
     protected CapsuleCollider m_collider;
 
-    public float m_health = 100f;
-    public float m_maxStamina = 100f;
-    public float m_staminaRegen = 10f;
+    private const float StaminaRegen = 10f;
+
     // Carrying more than can be carried; the host sets it.
     public bool m_encumbered;
 
+    private float m_health = 100f;
+    private float m_maxStamina = 100f;
     private float m_stamina;
     private float m_staminaRegenWait;
 
@@ -532,7 +531,7 @@ public class Character : MonoBehaviour
         m_staminaRegenWait -= dt;
         if (m_staminaRegenWait <= 0f)
         {
-            m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
+            m_stamina = Mathf.Min(m_maxStamina, m_stamina + StaminaRegen * dt);
         }
         if (!IsFree())
         {

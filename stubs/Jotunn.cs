@@ -106,8 +106,8 @@ namespace Jotunn.Entities
         public GameObject Prefab { get; }
     }
 
-    // A piece and its config; the name, description, icon, category and station go on the piece at
-    // once, the cost once the game's items are there to point at.
+    // A piece and its config; the name, description and icon go on the piece at once, the cost once
+    // the game's items are there to point at.
     public class CustomPiece
     {
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
@@ -118,8 +118,6 @@ namespace Jotunn.Entities
             Piece.m_name = pieceConfig.Name;
             Piece.m_description = pieceConfig.Description;
             Piece.m_icon = pieceConfig.Icon;
-            Piece.m_category = pieceConfig.Category;
-            Piece.m_craftingStation = pieceConfig.CraftingStation;
         }
 
         public GameObject PiecePrefab { get; }

@@ -606,8 +606,7 @@ namespace UnityEngine
 
     public enum LineAlignment
     {
-        View,
-        TransformZ
+        View
     }
 
     public enum TextureFormat
@@ -767,10 +766,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public sealed class AudioSource : Behaviour
@@ -809,15 +806,12 @@ namespace UnityEngine
 
     public enum RigidbodyInterpolation
     {
-        None,
-        Interpolate
+        None
     }
 
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
-        Ignore,
-        Collide
+        Ignore = 1
     }
 
     public sealed class Rigidbody : Component
@@ -935,9 +929,6 @@ namespace UnityEngine
                 s_ignored.Remove((collider1, collider2));
             }
         }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
-            s_ignored.Contains((collider1, collider2)) || s_ignored.Contains((collider2, collider1));
 
         // Sweeps a sphere along a ray against the solid colliders of active objects on the masked layers:
         // each collider's box grown by the radius is tested against the ray, and the nearest hit wins.
@@ -1187,8 +1178,6 @@ namespace UnityEngine
             return FromBasis(r, u, f);
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
             Vector3 a = from.normalized;
@@ -1307,8 +1296,6 @@ namespace UnityEngine
         {
             m = values;
         }
-
-        public static Matrix4x4 identity => new Matrix4x4(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {

@@ -209,6 +209,18 @@ namespace Ziplines.Tests
         }
 
         [Fact]
+        public void ALargerSagFailsWhereATightRopePasses()
+        {
+            using var game = new TestGame();
+            var a = new Vector3(0f, 36.5f, 0f);
+            var b = new Vector3(20f, 36.5f, 0f);
+
+            Assert.True(ZiplineAnchor.Fits(a, b, 0.02f, out _));
+            Assert.False(ZiplineAnchor.Fits(a, b, 0.1f, out string problem));
+            Assert.Equal("too low: a rider would hit the ground 9 m along. raise one end.", problem);
+        }
+
+        [Fact]
         public void AWardAtTheTargetRefusesTheTieAfterTheRopeRules()
         {
             using var game = new TestGame();

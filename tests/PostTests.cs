@@ -97,7 +97,7 @@ namespace Ziplines.Tests
         {
             using var game = new TestGame();
 
-            game.Run("sync \"1 - Rules\" \"Post recipe\" \"Iron:7\"", "sync \"3 - Look and feel\" \"Rope thickness\" 0.1");
+            game.Run("sync \"1 - Rules\" \"Post recipe\" \"Iron:7\" \"3 - Look and feel\" \"Rope thickness\" 0.1");
 
             Assert.Equal("Iron 7", Cost());
             Assert.Equal(0.05f, ZiplinesPlugin.RopeWidth.Value);

@@ -181,6 +181,25 @@ namespace Ziplines.Tests
         }
 
         [Fact]
+        public void DistancesAndParametersAlongTheRopeAgreeAndTheClosestPointIsFound()
+        {
+            var path = new RopePath(new Vector3(0f, 44f, 0f), new Vector3(40f, 36f, 10f), 0.05f);
+            for (float s = 0f; s <= path.Length; s += path.Length / 7f)
+            {
+                Assert.Equal(s, RopeGrab.DistanceFromA(path, path.TAt(s)), 2);
+            }
+            Assert.Equal(path.B, path.PointAt(path.Length + 1f));
+
+            var near = new Vector3(13f, 39f, 4f);
+            float t = RopeGrab.ClosestT(path, near);
+            float closest = Vector3.Distance(near, path.PointT(t));
+            for (int i = 0; i <= 200; i++)
+            {
+                Assert.True(closest <= Vector3.Distance(near, path.PointT(i / 200f)) + 0.001f);
+            }
+        }
+
+        [Fact]
         public void JumpingIntoTheRopeCatchesItAndRidesOn()
         {
             using var game = new TestGame();
