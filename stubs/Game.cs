@@ -499,39 +499,33 @@ public class GameCamera : MonoBehaviour
 public class Character : MonoBehaviour
 {
     private const float Gravity = 9.81f;
+    private const float MaxStamina = 100f;
+    private const float StaminaRegen = 10f;
 
     protected Rigidbody m_body;
     protected CapsuleCollider m_collider;
-
-    private const float StaminaRegen = 10f;
 
     // Carrying more than can be carried; the host sets it.
     public bool m_encumbered;
 
     private float m_health = 100f;
-    private float m_maxStamina = 100f;
-    private float m_stamina;
+    private float m_stamina = MaxStamina;
     private float m_staminaRegenWait;
 
     protected virtual void Awake()
     {
         m_body = GetComponent<Rigidbody>();
         m_collider = GetComponent<CapsuleCollider>();
-        m_stamina = m_maxStamina;
     }
 
     protected virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        if (IsDead())
-        {
-            return;
-        }
         // Stamina comes back after a second without using any.
         m_staminaRegenWait -= dt;
-        if (m_staminaRegenWait <= 0f)
+        if (m_staminaRegenWait <= 0f && !IsDead())
         {
-            m_stamina = Mathf.Min(m_maxStamina, m_stamina + StaminaRegen * dt);
+            m_stamina = Mathf.Min(MaxStamina, m_stamina + StaminaRegen * dt);
         }
         if (!IsFree())
         {
@@ -582,12 +576,12 @@ public class Character : MonoBehaviour
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
 
     // Shows a message to the player: printed on the console with where the game shows it.
-    public virtual void Message(MessageHud.MessageType type, string msg)
+    public void Message(MessageHud.MessageType type, string msg)
     {
         Console.WriteLine("[" + type + "] " + msg);
     }
 
-    public float GetMaxStamina() => m_maxStamina;
+    public float GetMaxStamina() => MaxStamina;
 
     public float GetStamina() => m_stamina;
 
