@@ -99,7 +99,7 @@ namespace UnityEngine
                     DestroyTree(go);
                     go.transform.SetParent(null, true);
                 }
-                else if (obj is Component c && !(c is Transform))
+                else if (obj is Component c)
                 {
                     DestroyComponent(c);
                     c.gameObject.m_components.Remove(c);
@@ -212,8 +212,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
         }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
