@@ -236,8 +236,10 @@ namespace Ziplines.Tests
             }
         }
 
-        [Fact]
-        public void ATrolleyHangsOverTheRiderWithTheArmsUpToTheBarUntilTheRideEnds()
+        [Theory]
+        [InlineData("press Use")]
+        [InlineData("kill")]
+        public void ATrolleyHangsOverTheRiderWithTheArmsUpToTheBarUntilTheRideEnds(string end)
         {
             using var game = new TestGame();
             game.TiedPosts();
@@ -254,7 +256,7 @@ namespace Ziplines.Tests
             Transform leftHand = player.GetComponentsInChildren<Transform>().Single(t => t.name == "LeftHand");
             Assert.True(Vector3.Distance(leftHand.position, bar - player.right * 0.21f) < 0.05f);
 
-            game.Run("kill");
+            game.Run(end);
             Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.name == "sylero_zipline_trolley");
         }
 
