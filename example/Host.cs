@@ -267,7 +267,8 @@ namespace Ziplines.Example
 
         private static void Frames(float seconds)
         {
-            for (int i = 0; i < Mathf.CeilToInt(seconds / Time.fixedDeltaTime - 0.001f); i++)
+            int frames = Mathf.CeilToInt(seconds / Time.fixedDeltaTime - 0.001f);
+            for (int i = 0; i < frames; i++)
             {
                 Engine.RunFrame();
             }
