@@ -54,7 +54,7 @@ namespace BepInEx
             // named after it.
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
         protected ManualLogSource Logger { get; }
@@ -270,13 +270,11 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> m_order = new List<ConfigEntryBase>();
         private readonly List<string> m_sections = new List<string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigPath = configPath;
             if (File.Exists(configPath))
                 Read();
-            if (saveOnInit)
-                Save();
         }
 
         public string ConfigPath { get; }
