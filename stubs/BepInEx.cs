@@ -164,13 +164,13 @@ namespace BepInEx.Configuration
             Description = description ?? new ConfigDescription(string.Empty);
         }
 
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
+        internal ConfigFile ConfigFile { get; }
+        internal ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
+        internal Type SettingType { get; }
+        internal object DefaultValue { get; }
 
-        public abstract object BoxedValue { get; set; }
+        internal abstract object BoxedValue { get; set; }
 
         public string GetSerializedValue() => Serialize(BoxedValue);
 
@@ -257,7 +257,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => m_value; set => Value = (T)value; }
+        internal override object BoxedValue { get => m_value; set => Value = (T)value; }
 
         // The value read from the file when the entry is bound: it is kept quietly, since nobody
         // could have subscribed yet and the file already holds it.
@@ -283,6 +283,8 @@ namespace BepInEx.Configuration
         // so that a setting of another version is not lost; the plug-in reaches this by reflection
         // to drop the ones it has retired.
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
+
+        public bool ContainsKey(ConfigDefinition key) => m_entries.ContainsKey(key);
 
         public ConfigEntryBase this[ConfigDefinition key] => m_entries.TryGetValue(key, out ConfigEntryBase entry)
             ? entry
@@ -410,9 +412,9 @@ namespace BepInEx.Logging
             Source = source;
         }
 
-        public object Data { get; }
-        public LogLevel Level { get; }
-        public ILogSource Source { get; }
+        internal object Data { get; }
+        internal LogLevel Level { get; }
+        internal ILogSource Source { get; }
 
         public override string ToString() => $"[{Level,-7}:{Source?.SourceName,10}] {Data}";
     }

@@ -35,7 +35,7 @@ public readonly struct ZDOID : IEquatable<ZDOID>
 {
     private readonly long m_id;
 
-    public ZDOID(long id)
+    internal ZDOID(long id)
     {
         m_id = id;
     }
@@ -95,7 +95,7 @@ public class ZDOMan
 
     public static ZDOMan instance { get; internal set; }
 
-    public ZDO CreateNewZDO(Vector3 position)
+    internal ZDO CreateNewZDO(Vector3 position)
     {
         var zdo = new ZDO { m_uid = new ZDOID(m_nextId++) };
         zdo.SetPosition(position);
@@ -106,7 +106,7 @@ public class ZDOMan
     // Null once the object is destroyed.
     public ZDO GetZDO(ZDOID id) => m_objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
-    public void DestroyZDO(ZDO zdo)
+    internal void DestroyZDO(ZDO zdo)
     {
         zdo.m_destroyed = true;
         m_objects.Remove(zdo.m_uid);
@@ -452,7 +452,7 @@ public static class ZInput
 
     public static bool GetButton(string name) => s_heldSince.ContainsKey(name);
 
-    public static bool GetButtonDown(string name) => s_heldSince.TryGetValue(name, out int frame) && frame == Time.frameCount;
+    internal static bool GetButtonDown(string name) => s_heldSince.TryGetValue(name, out int frame) && frame == Time.frameCount;
 }
 
 public class MessageHud

@@ -120,9 +120,9 @@ namespace Jotunn.Entities
             Piece.m_icon = pieceConfig.Icon;
         }
 
-        public GameObject PiecePrefab { get; }
-        public Piece Piece { get; }
-        public PieceConfig Config { get; }
+        internal GameObject PiecePrefab { get; }
+        internal Piece Piece { get; }
+        internal PieceConfig Config { get; }
     }
 }
 
@@ -253,14 +253,14 @@ namespace Jotunn.Managers
     {
         public static event EventHandler OnConfigurationSynchronized;
 
-        // The host's values arrive: only the settings marked admin-only take them, then the plug-ins
-        // are told.
+        // The host's values arrive: only the settings this player has and that are marked admin-only
+        // take them, then the plug-ins are told.
         public static void ReceiveHostValues(ConfigFile config, IDictionary<ConfigDefinition, string> values)
         {
             foreach (KeyValuePair<ConfigDefinition, string> value in values)
             {
-                ConfigEntryBase entry = config[value.Key];
-                if (Array.Exists(entry.Description.Tags, tag => tag is ConfigurationManagerAttributes { IsAdminOnly: true }))
+                ConfigEntryBase entry = config.ContainsKey(value.Key) ? config[value.Key] : null;
+                if (entry != null && Array.Exists(entry.Description.Tags, tag => tag is ConfigurationManagerAttributes { IsAdminOnly: true }))
                 {
                     entry.SetSerializedValue(value.Value);
                 }

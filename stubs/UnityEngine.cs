@@ -94,14 +94,31 @@ namespace UnityEngine
             {
                 Object obj = s_toDestroy[0];
                 s_toDestroy.RemoveAt(0);
+                if (obj.m_destroyed)
+                {
+                    continue;
+                }
                 if (obj is GameObject go)
                 {
-                    DestroyTree(go);
+                    var tree = new List<GameObject>();
+                    Collect(go, tree);
+                    // As in the engine, OnDestroy runs while the objects are still whole; only then are they gone.
+                    foreach (GameObject g in tree)
+                    {
+                        g.m_components.ToList().ForEach(SendDestroy);
+                    }
+                    foreach (GameObject g in tree)
+                    {
+                        g.m_destroyed = true;
+                        g.m_components.ForEach(c => c.m_destroyed = true);
+                        s_objects.Remove(g);
+                    }
                     go.transform.SetParent(null, true);
                 }
                 else if (obj is Component c)
                 {
-                    DestroyComponent(c);
+                    SendDestroy(c);
+                    c.m_destroyed = true;
                     c.gameObject.m_components.Remove(c);
                 }
                 else
@@ -111,39 +128,21 @@ namespace UnityEngine
             }
         }
 
-        private static void DestroyTree(GameObject go)
+        private static void Collect(GameObject go, List<GameObject> tree)
         {
-            if (go.m_destroyed)
+            tree.Add(go);
+            foreach (Transform child in go.transform.m_children)
             {
-                return;
-            }
-            go.m_destroyed = true;
-            s_objects.Remove(go);
-            foreach (Component c in go.m_components.ToArray())
-            {
-                DestroyComponent(c);
-            }
-            foreach (Transform child in go.transform.m_children.ToArray())
-            {
-                DestroyTree(child.gameObject);
+                Collect(child.gameObject, tree);
             }
         }
 
-        private static void DestroyComponent(Component c)
+        private static void SendDestroy(Component c)
         {
-            if (c.m_destroyed)
+            // Only a component that woke up is told it goes, and only once.
+            if (c is MonoBehaviour b && s_behaviours.Remove(b) && b.m_awoken)
             {
-                return;
-            }
-            c.m_destroyed = true;
-            if (c is MonoBehaviour b)
-            {
-                s_behaviours.Remove(b);
-                // Only a component that woke up is told it goes.
-                if (b.m_awoken)
-                {
-                    b.Send("OnDestroy");
-                }
+                b.Send("OnDestroy");
             }
         }
     }
@@ -153,7 +152,7 @@ namespace UnityEngine
         public static float time;
         public static float deltaTime;
         public static float fixedDeltaTime = 0.02f;
-        public static int frameCount;
+        internal static int frameCount;
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -875,8 +874,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public Vector3 point;
-        public float distance;
     }
 
     public static class LayerMask
@@ -929,7 +926,8 @@ namespace UnityEngine
         }
 
         // Sweeps a sphere along a ray against the solid colliders of active objects on the masked layers:
-        // each collider's box grown by the radius is tested against the ray, and the nearest hit wins.
+        // each collider's box grown by the radius is tested against the ray, and the nearest hit wins. As
+        // in the engine, a collider the sphere already touches where it starts is not hit.
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
             int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -950,10 +948,10 @@ namespace UnityEngine
                     Bounds box = collider.bounds;
                     var grow = new Vector3(radius, radius, radius);
                     if (RayHitsBox(origin, direction, box.min - grow, box.max + grow, out float distance) &&
-                        distance <= maxDistance && distance < nearest)
+                        distance > 0f && distance <= maxDistance && distance < nearest)
                     {
                         nearest = distance;
-                        hitInfo = new RaycastHit { collider = collider, distance = distance, point = origin + direction * distance };
+                        hitInfo = new RaycastHit { collider = collider };
                     }
                 }
             }
@@ -1083,7 +1081,7 @@ namespace UnityEngine
             return vector - planeNormal * (Dot(vector, planeNormal) / sqr);
         }
 
-        public static float Angle(Vector3 from, Vector3 to)
+        internal static float Angle(Vector3 from, Vector3 to)
         {
             float denominator = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
             if (denominator < 1e-15f)
@@ -1139,9 +1137,9 @@ namespace UnityEngine
             return v + t * q.w + Vector3.Cross(u, t);
         }
 
-        public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+        internal static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        internal static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
@@ -1205,7 +1203,7 @@ namespace UnityEngine
             return dot > 0.999999f ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
 
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        internal static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t);
             float dot = Dot(a, b);
@@ -1318,13 +1316,13 @@ namespace UnityEngine
             m[4] * p.x + m[5] * p.y + m[6] * p.z + m[7],
             m[8] * p.x + m[9] * p.y + m[10] * p.z + m[11]);
 
-        public static Matrix4x4 Translate(Vector3 v) =>
+        internal static Matrix4x4 Translate(Vector3 v) =>
             new Matrix4x4(new float[] { 1, 0, 0, v.x, 0, 1, 0, v.y, 0, 0, 1, v.z, 0, 0, 0, 1 });
 
-        public static Matrix4x4 Scale(Vector3 v) =>
+        internal static Matrix4x4 Scale(Vector3 v) =>
             new Matrix4x4(new float[] { v.x, 0, 0, 0, 0, v.y, 0, 0, 0, 0, v.z, 0, 0, 0, 0, 1 });
 
-        public static Matrix4x4 Rotate(Quaternion q)
+        internal static Matrix4x4 Rotate(Quaternion q)
         {
             Vector3 r = q * Vector3.right;
             Vector3 u = q * Vector3.up;
@@ -1332,7 +1330,7 @@ namespace UnityEngine
             return new Matrix4x4(new float[] { r.x, u.x, f.x, 0, r.y, u.y, f.y, 0, r.z, u.z, f.z, 0, 0, 0, 0, 1 });
         }
 
-        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) =>
+        internal static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) =>
             Translate(position) * Rotate(rotation) * Scale(scale);
     }
 

@@ -131,7 +131,7 @@ namespace Ziplines.Tests
             {
                 game.Run(what.Split('|'));
             }
-            game.Run("wait 0.5");
+            game.Run("wait 0.02");
 
             Assert.False(RopeCarry.Active);
             // Only "Rope in hand" was shown before; a drop without a brief text adds nothing.
@@ -224,9 +224,13 @@ namespace Ziplines.Tests
         public void AWardAtTheTargetRefusesTheTieAfterTheRopeRules()
         {
             using var game = new TestGame();
-            game.Run("post A 0 32 0", "post B 20 32 0", "at 1 32 1", "alt A", "ward 20 32 0 5", "at 19 32 1");
+            game.Run("post A 0 32 0", "post B 20 32 0", "post C 3 32 0", "ward 20 32 0 5", "ward 3 32 0 1", "at 1 32 1", "alt A", "at 4 32 1");
 
+            Assert.Equal("Interact: False", game.Run("alt C"));
+            Assert.Equal("[TopLeft] Too close to the other post", game.LastMessage);
+            game.Run("at 19 32 1");
             Assert.Equal("Interact: False", game.Run("alt B"));
+            Assert.Equal("[TopLeft] Too close to the other post", game.LastMessage);
             Assert.Empty(Object.FindObjectsOfType<ZiplineRope>());
         }
 

@@ -57,7 +57,8 @@ namespace Ziplines.Tests
             new GameObject("BepInEx_Manager").AddComponent<ZiplinesPlugin>();
             PrefabManager.VanillaPrefabsAvailable();
             Assert.Contains("[Error  :  Ziplines] Could not find a vanilla pole to build the zipline post from. The post is not added.", game.Log);
-            Assert.Single(Regex.Matches(game.Log, "Zipline post built from wood_pole2"));
+            PieceManager.ItemsAvailable();
+            Assert.Equal(2, PieceManager.Instance.GetPieceTable(PieceTables.Hammer).m_pieces.Count);
         }
 
         [Fact]
@@ -101,6 +102,10 @@ namespace Ziplines.Tests
 
             Assert.Equal("Iron 7", Cost());
             Assert.Equal(0.05f, ZiplinesPlugin.RopeWidth.Value);
+            // The same recipe arriving again changes no setting; the arrival itself sets the cost.
+            PostPrefab().GetComponent<Piece>().m_resources = new Piece.Requirement[0];
+            game.Run("sync \"1 - Rules\" \"Post recipe\" \"Iron:7\"");
+            Assert.Equal("Iron 7", Cost());
         }
     }
 }

@@ -261,6 +261,24 @@ namespace Ziplines.Tests
         }
 
         [Fact]
+        public void AnotherPlayerWhoseDataSaysRidingGetsATrolleyToo()
+        {
+            using var game = new TestGame();
+            var other = new GameObject("Player");
+            other.transform.position = new Vector3(10f, 32f, 0f);
+            other.AddComponent<Rigidbody>();
+            ZDO zdo = other.AddComponent<ZNetView>().GetZDO();
+            other.AddComponent<Player>();
+
+            zdo.Set(RideVisuals.KeyRiding, true);
+            zdo.Set(RideVisuals.KeyHang, 2f);
+            game.Run("wait 0.02");
+
+            Transform trolley = Object.FindObjectsOfType<Transform>().Single(t => t.name == "sylero_zipline_trolley");
+            Assert.Equal(new Vector3(10f, 34f, 0f), trolley.position);
+        }
+
+        [Fact]
         public void TheRideSoundFollowsTheSpeedAndStopsWithTheRide()
         {
             using var game = new TestGame();

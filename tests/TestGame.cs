@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Reflection;
+using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 using Ziplines.Example;
@@ -30,6 +32,8 @@ namespace Ziplines.Tests
                 File.WriteAllText(ConfigFile, oldConfig);
             }
             ResetStatics();
+            // The plug-in formats numbers in the player's culture; the expected texts are written in this one.
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             m_out = System.Console.Out;
             System.Console.SetOut(m_console);
             m_logStart = Host.LogPath != null ? new FileInfo(Host.LogPath).Length : 0;
@@ -92,6 +96,9 @@ namespace Ziplines.Tests
             Set(typeof(ZiplineRider), "NoGrabUntil", 0f);
             Set(typeof(ZiplinesPlugin), "s_appliedRecipe", null);
             Set(typeof(ZiplineAnchor), "s_sagLogged", 0);
+            // The plug-ins loaded before are gone with their world, and so are their handlers.
+            Set(typeof(PieceManager), "OnPiecesRegistered", null);
+            Set(typeof(SynchronizationManager), "OnConfigurationSynchronized", null);
         }
 
         private static void Set(Type type, string field, object value)
