@@ -72,7 +72,7 @@ namespace Ziplines.Tests
             }
             else if (situation == "attached")
             {
-                game.Player.AttachStart(game.Host.Post("B").transform, null, false, false, false, "", Vector3.zero);
+                game.SitOn("B");
             }
             else
             {
@@ -125,7 +125,7 @@ namespace Ziplines.Tests
             game.Run("post A 0 32 0", "post B 20 32 0", "at 5 32 0", "alt A", "wait 0.1");
             if (what == "sit")
             {
-                game.Player.AttachStart(game.Host.Post("B").transform, null, false, false, false, "", Vector3.zero);
+                game.SitOn("B");
             }
             else
             {

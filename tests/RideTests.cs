@@ -65,7 +65,7 @@ namespace Ziplines.Tests
             {
                 case "riding": game.Run("use A"); break;
                 case "carrying": game.Run("alt B"); break;
-                case "attached": game.Player.AttachStart(game.Host.Post("B").transform, null, false, false, false, "", Vector3.zero); break;
+                case "attached": game.SitOn("B"); break;
                 case "swimming": game.Run("ground 25", "at 1 25 1"); break;
                 case "cart": new GameObject("Cart").AddComponent<Vagon>().m_attachedTo = game.Player; break;
                 case "dead": game.Run("kill"); break;

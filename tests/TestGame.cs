@@ -71,6 +71,12 @@ namespace Ziplines.Tests
             Run("wall 0 36 0 10 8 10", "post A 0 40 0", "post B 40 32 0", "at 1 40 1", "alt A", "at 39 32 1", "alt B");
         }
 
+        // The player sits down on something, as on a chair: attached, with no ride.
+        public void SitOn(string post)
+        {
+            Player.AttachStart(Host.Post(post).transform, null, false, false, false, "", Vector3.zero);
+        }
+
         // Standing by A, looking along the rope, then on it.
         public void RideFromA()
         {
