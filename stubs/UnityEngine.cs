@@ -532,7 +532,8 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get => m_parent is null ? localRotation : m_parent.rotation * localRotation;
-            set => localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+            // Kept a unit quaternion, as the engine does, so small errors of turn after turn do not add up.
+            set => localRotation = Quaternion.Normalize(m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value);
         }
 
         public Vector3 forward => rotation * Vector3.forward;
@@ -1229,7 +1230,7 @@ namespace UnityEngine
             return angle == 0f ? to : Slerp(from, to, Mathf.Min(1f, maxDegreesDelta / angle));
         }
 
-        private static Quaternion Normalize(Quaternion q)
+        internal static Quaternion Normalize(Quaternion q)
         {
             float length = MathF.Sqrt(Dot(q, q));
             return length < 1e-12f ? identity : new Quaternion(q.x / length, q.y / length, q.z / length, q.w / length);
