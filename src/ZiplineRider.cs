@@ -479,10 +479,11 @@ namespace Ziplines
             if (m_s <= StartOffset)
             {
                 // "Blown" means the rider came back faster than 0.3 m/s; that ends the ride at
-                // once and is recorded before the speed is zeroed.
+                // once and keeps the speed for the step off past the post. Otherwise the speed
+                // is zeroed and the rider held.
                 bool blown = m_v < -0.3f;
                 m_s = StartOffset;
-                if (m_v < 0f) m_v = 0f;
+                if (m_v < 0f && !blown) m_v = 0f;
                 // "Stuck" means the rider is not moving, not pulling and on a stretch running
                 // uphill from the start. This has to last over 0.5 s, so a rider who pauses
                 // briefly can still pull away.

@@ -131,7 +131,8 @@ namespace Ziplines.Tests
             Assert.NotNull(ZiplineRider.Current);
             game.Run("wait 5");
             Assert.Null(ZiplineRider.Current);
-            Assert.InRange(game.Player.transform.position.x, 37f, 40f);
+            // A rider who slides back with speed steps off out past the post.
+            Assert.InRange(game.Player.transform.position.x, 40.2f, 42f);
         }
 
         [Fact]
