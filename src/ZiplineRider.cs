@@ -124,7 +124,7 @@ namespace Ziplines
                 error = "This rope is too short to ride";
                 return false;
             }
-            // Go towards the end the player was standing closest to.
+            // Set off from the end the player was standing closest to.
             var closer = anchor.RopePoint;
             // The ride runs from B when the anchor's rope point is nearer B than A. On a tie it
             // runs from A.
@@ -259,8 +259,8 @@ namespace Ziplines
 
             ZiplinesPlugin.Say(player, "Zipline: hold $KEY_Forward to pull yourself along and $KEY_Backward to brake; the mouse turns you. $KEY_Jump or $KEY_Use lets go.",
                 s_toldControls ? null : "$KEY_Forward pulls · $KEY_Backward brakes · $KEY_Jump lets go", MessageHud.MessageType.TopLeft);
-            // The long help text is shown only once, after messages are turned on. Later rides get
-            // just the short line.
+            // The short line is shown on the first ride only, once messages are turned on; the
+            // full text under All is shown on every ride.
             if (ZiplinesPlugin.Messages.Value != MessageLevel.Off) s_toldControls = true;
             return true;
         }
