@@ -133,7 +133,7 @@ public class RideVisuals : MonoBehaviour
 
         var t = p.transform;
         var pos = t.position;
-        float hang = z.GetFloat(KeyHang, 2.3f);
+        float hang = z.GetFloat(KeyHang, ZiplinesPlugin.ClearanceHang);
         var axis = z.GetVec3(KeyAxis, t.forward);
         // The axis is flattened so the trolley never tilts. A vertical or near-zero axis falls
         // back to the player's facing.
@@ -266,7 +266,6 @@ public class RideVisuals : MonoBehaviour
     /// </summary>
     internal static void SolveArm(Transform[] arm, Vector3 target, Vector3 pole)
     {
-        const float R2D = 57.29578f;
         var shoulder = arm[0];
         var elbow = arm[1];
         var hand = arm[2];
@@ -304,8 +303,8 @@ public class RideVisuals : MonoBehaviour
         // The elbow is turned before the shoulder, and both angles come from positions read before
         // either turn. Turning the shoulder first would move the elbow and hand, and the old
         // angles would no longer match.
-        elbow.rotation = Quaternion.AngleAxis((ang1New - ang1Old) * R2D, axis0) * elbow.rotation;
-        shoulder.rotation = Quaternion.AngleAxis((ang0New - ang0Old) * R2D, axis0) * shoulder.rotation;
+        elbow.rotation = Quaternion.AngleAxis((ang1New - ang1Old) * Mathf.Rad2Deg, axis0) * elbow.rotation;
+        shoulder.rotation = Quaternion.AngleAxis((ang0New - ang0Old) * Mathf.Rad2Deg, axis0) * shoulder.rotation;
 
         // Turn the shoulder->hand line onto the target.
         shoulder.rotation = Quaternion.FromToRotation(hand.position - pos0, target - pos0) * shoulder.rotation;

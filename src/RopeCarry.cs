@@ -81,9 +81,9 @@ namespace Ziplines
             if (From != null && anchor == From) return true;
             // The same 0.4 m tolerance as the post lookup in Observe, so a post found again after
             // unloading still counts as the source.
-            float tolerance = 0.4f;
             // Squared distances are compared, which avoids a square root; 0.4 m becomes 0.16.
-            return (anchor.RopePoint - FromPoint).sqrMagnitude <= tolerance * tolerance;
+            return (anchor.RopePoint - FromPoint).sqrMagnitude <=
+                ZiplineRope.EndTolerance * ZiplineRope.EndTolerance;
         }
 
         /// <summary>
@@ -346,7 +346,7 @@ namespace Ziplines
         {
             problem = null;
             // How far below the rope a rider's body hangs, at least 2.3 m.
-            float head = Mathf.Max(ZiplinesPlugin.HangHeight.Value, 2.3f);
+            float head = Mathf.Max(ZiplinesPlugin.HangHeight.Value, ZiplinesPlugin.ClearanceHang);
             float length = path.Length;
             // The stretch next to each post is not checked: the posts themselves stand there.
             float cordEnd = Mathf.Min(3f, length * 0.2f);
@@ -610,7 +610,7 @@ namespace Ziplines
                 {
                     // A post that was unloaded is looked up again at the rope point, within a
                     // small tolerance; a post found further off than that has moved.
-                    float movedTolerance = 0.4f;
+                    float movedTolerance = ZiplineRope.EndTolerance;
                     // A destroyed Unity object or an invalid anchor is dropped, so the post is
                     // looked up again by position.
                     if (From != null && !From.IsValid) From = null;

@@ -113,7 +113,7 @@ namespace Ziplines
             {
                 // Ropes are matched by end position within 0.40 m, not by post id, so a rope whose
                 // end lies near the old point counts as tied here.
-                if (rope != null && rope.Path != null && rope.Path.HasEnd(was, 0.40f))
+                if (rope != null && rope.Path != null && rope.Path.HasEnd(was, ZiplineRope.EndTolerance))
                 {
                     s_moved.Add(rope);
                 }
@@ -375,7 +375,7 @@ namespace Ziplines
                     continue;
                 }
                 RopePath path = rope.Path;
-                if (path != null && path.HasEnd(me, 0.40f))
+                if (path != null && path.HasEnd(me, ZiplineRope.EndTolerance))
                 {
                     result.Add(rope);
                 }

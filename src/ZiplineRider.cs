@@ -133,7 +133,7 @@ namespace Ziplines
             // The far end is only checked when its area is loaded. An unloaded far end doesn't
             // stop the ride, and its anchor is looked for again during the ride.
             if (ZNetScene.instance != null && ZNetScene.instance.IsAreaReady(farEnd)
-                && ZiplineAnchor.FindAt(farEnd, 0.4f) == null)
+                && ZiplineAnchor.FindAt(farEnd, ZiplineRope.EndTolerance) == null)
             {
                 error = "This rope isn't tied to anything at the other end";
                 return false;
@@ -534,7 +534,7 @@ namespace Ziplines
                 if (!m_farEndIgnored && Time.time >= m_nextScan)
                 {
                     m_nextScan = Time.time + 0.5f;
-                    var far = ZiplineAnchor.FindAt(m_farEnd, 0.4f);
+                    var far = ZiplineAnchor.FindAt(m_farEnd, ZiplineRope.EndTolerance);
                     if (far != null)
                     {
                         IgnoreCollidersOf(far.gameObject);
@@ -687,7 +687,7 @@ namespace Ziplines
             // When the post isn't loaded the method returns false and spot is unused; once the
             // post is found it always returns true.
             spot = end;
-            var anchor = ZiplineAnchor.FindAt(end, 0.4f);
+            var anchor = ZiplineAnchor.FindAt(end, ZiplineRope.EndTolerance);
             if (anchor == null || ZoneSystem.instance == null) return false;
 
             // Horizontal direction from the post away from the rope.

@@ -264,7 +264,7 @@ namespace Ziplines
                 return null;
             }
 
-            GameObject prefab = ZNetScene.instance.GetPrefab("sylero_zipline_rope");
+            GameObject prefab = ZNetScene.instance.GetPrefab(ZiplinesPlugin.RopePrefabName);
             if (prefab == null)
             {
                 ZiplinesPlugin.Log.LogError("The rope prefab is not registered.");
