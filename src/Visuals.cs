@@ -80,8 +80,8 @@ internal static class Visuals
                         continue;
                     }
 
-                    LineRenderer? line = point!.GetComponent<LineRenderer>();
-                    if (line != null && line!.sharedMaterial != null)
+                    LineRenderer? line = point.GetComponent<LineRenderer>();
+                    if (line != null && line.sharedMaterial != null)
                     {
                         rope = line;
                         s_pullSound = point.m_pullSound;
@@ -101,7 +101,7 @@ internal static class Visuals
                     }
 
                     LineRenderer? line = prefab.GetComponentInChildren<LineRenderer>(true);
-                    if (line != null && line!.sharedMaterial != null)
+                    if (line != null && line.sharedMaterial != null)
                     {
                         rope = line;
                         break;
@@ -113,7 +113,7 @@ internal static class Visuals
             {
                 // The material is a copy, so renaming it here never touches the material the
                 // game's own rope draws with.
-                s_ropeMaterial = new Material(rope!.sharedMaterial)
+                s_ropeMaterial = new Material(rope.sharedMaterial)
                 {
                     name = "sylero_zipline_rope",
                 };
@@ -169,7 +169,7 @@ internal static class Visuals
         }
 
         LineRenderer? line = point.GetComponent<LineRenderer>();
-        if (line == null || line!.sharedMaterial == null)
+        if (line == null || line.sharedMaterial == null)
         {
             return null;
         }
@@ -214,7 +214,7 @@ internal static class Visuals
 
         // A line is skipped only when it already wears the found material and the search is over.
         // A line made before the world loaded, still on the placeholder, is tried again.
-        if (line!.sharedMaterial == s_ropeMaterial && s_searched)
+        if (line.sharedMaterial == s_ropeMaterial && s_searched)
         {
             return;
         }
@@ -374,7 +374,7 @@ internal static class Visuals
                 continue;
             }
 
-            foreach (MeshRenderer renderer in prefab!.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (MeshRenderer renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
             {
                 if (renderer.sharedMaterial != null)
                 {
@@ -419,7 +419,7 @@ internal static class Visuals
         Material metal = s_trolleyIron!;
         // The bar falls back to iron when no wood item is found. Metal itself can remain null if
         // no metal item is found either.
-        Material wood = s_trolleyWood != null ? s_trolleyWood! : s_trolleyIron!;
+        Material wood = s_trolleyWood != null ? s_trolleyWood : s_trolleyIron!;
 
         // The meshes are built once and shared by every trolley. Only the wheel is checked,
         // because all six are always made together.

@@ -264,8 +264,7 @@ namespace Ziplines
             {
                 return;
             }
-            Quaternion rotation = Quaternion.LookRotation(toward.normalized, Vector3.up);
-            m_gear.rotation = rotation;
+            m_gear.rotation = Quaternion.LookRotation(toward.normalized, Vector3.up);
             }
             catch (Exception ex)
             {

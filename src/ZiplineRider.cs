@@ -314,13 +314,12 @@ namespace Ziplines
             }
 
             // The attach point hangs below the rope by the configured height.
-            var rot = m_bodyRotation;
             var attach = pos + Vector3.down * ZiplinesPlugin.HangHeight.Value;
-            transform.SetPositionAndRotation(attach, rot);
+            transform.SetPositionAndRotation(attach, m_bodyRotation);
             if (m_rigidbody != null)
             {
                 m_rigidbody.position = attach;
-                m_rigidbody.rotation = rot;
+                m_rigidbody.rotation = m_bodyRotation;
                 // The velocity is set as well as the position, so the interpolated attachment and
                 // the character see the speed of the ride.
                 m_rigidbody.linearVelocity = tangent * m_v;
@@ -390,7 +389,7 @@ namespace Ziplines
                 {
                     // What the pull costs in stamina this step.
                     float cost = ZiplinesPlugin.PullStamina.Value * dt;
-                    if (((Character)m_player).IsEncumbered())
+                    if (m_player.IsEncumbered())
                     {
                         // Carrying too much to pull: the player is told once.
                         tired = true;
@@ -400,17 +399,17 @@ namespace Ziplines
                             ZiplinesPlugin.Say(m_player, "You're carrying too much to pull yourself along", "Too heavy to pull yourself along", MessageHud.MessageType.Center);
                         }
                     }
-                    else if (m_resting && cost > 0f && m_player.GetStamina() < RestUntil * ((Character)m_player).GetMaxStamina())
+                    else if (m_resting && cost > 0f && m_player.GetStamina() < RestUntil * m_player.GetMaxStamina())
                     {
                         // Still catching their breath: the character hangs on where it is.
                         tired = true;
                     }
-                    else if (cost <= 0f || ((Character)m_player).HaveStamina(cost))
+                    else if (cost <= 0f || m_player.HaveStamina(cost))
                     {
                         m_resting = false;
 
                         // The cost is taken off the stamina directly.
-                        if (cost > 0f) ((Character)m_player).UseStamina(cost);
+                        if (cost > 0f) m_player.UseStamina(cost);
 
                         // Pulling adds 6 m/s² plus whatever uphill gravity it has to overcome, so
                         // the pull works the same on a slope as on the flat.
