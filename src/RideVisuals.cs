@@ -211,11 +211,11 @@ public class RideVisuals : MonoBehaviour
             }
             // Shoulder height above the feet plus most of the arm's length: where the hands
             // reach, and so where the bar is moved to every frame afterwards.
-            float sho = (r.Left[0].position.y + r.Right[0].position.y) * 0.5f - feet.y;
+            float shoulders = (r.Left[0].position.y + r.Right[0].position.y) * 0.5f - feet.y;
             float arm = Length(r.Left);
             // With shoulders 1.5 above the feet and an arm 0.6 long, the reach is 1.5 + 0.564 =
             // 2.064. The arm stays slightly bent at the bar.
-            r.Reach = sho + arm * 0.94f;
+            r.Reach = shoulders + arm * 0.94f;
             ZiplinesPlugin.Log.LogDebug($"Rider arms found ({r.Left[0].name}), reach {r.Reach:0.00} m");
         }
         catch (System.Exception e)
@@ -325,8 +325,8 @@ public class RideVisuals : MonoBehaviour
 
     private static float Angle(Vector3 u, Vector3 v)
     {
-        float ld = u.magnitude * v.magnitude;
-        return ld < 1e-8f ? 0f : Mathf.Acos(Mathf.Clamp(Vector3.Dot(u, v) / ld, -1f, 1f));
+        float lengths = u.magnitude * v.magnitude;
+        return lengths < 1e-8f ? 0f : Mathf.Acos(Mathf.Clamp(Vector3.Dot(u, v) / lengths, -1f, 1f));
     }
 
     private void OnDestroy()

@@ -346,10 +346,10 @@ namespace Ziplines
         {
             problem = null;
             // How far below the rope a rider's body hangs, at least 2.3 m.
-            float head = Mathf.Max(ZiplinesPlugin.HangHeight.Value, ZiplinesPlugin.ClearanceHang);
+            float hang = Mathf.Max(ZiplinesPlugin.HangHeight.Value, ZiplinesPlugin.ClearanceHang);
             float length = path.Length;
             // The stretch next to each post is not checked: the posts themselves stand there.
-            float cordEnd = Mathf.Min(3f, length * 0.2f);
+            float endZone = Mathf.Min(3f, length * 0.2f);
             // Samples are at most 1.5 m apart, with at least 4 steps: a 30 m rope gets 20 steps,
             // that is 21 samples.
             int steps = Mathf.Max(4, Mathf.CeilToInt(length / 1.5f));
@@ -362,17 +362,17 @@ namespace Ziplines
                     "piece", "terrain", "vehicle");
             }
             Vector3 previous = Vector3.zero;
-            bool havPrevious = false;
+            bool hasPrevious = false;
             for (int index = 0; index <= steps; index++)
             {
                 float s = length * index / steps;
                 Vector3 ropePoint = path.PointAt(s);
-                Vector3 body = ropePoint + Vector3.down * head;
+                Vector3 body = ropePoint + Vector3.down * hang;
                 // A metre above the body's lowest point: the sweep between samples runs here.
-                Vector3 cordHigh = body + Vector3.up * 1f;
+                Vector3 sweepPoint = body + Vector3.up * 1f;
                 // Samples next to the posts are skipped for ground, water and sweeps, but still
                 // become the start of the next sweep.
-                if (s >= cordEnd && s <= length - cordEnd)
+                if (s >= endZone && s <= length - endZone)
                 {
                     float ground;
                     if (Heightmap.GetHeight(body, out ground) && body.y < ground + 0.3f)
@@ -389,9 +389,9 @@ namespace Ziplines
                     }
                     // A sphere is swept from the previous sample to this one; posts and
                     // characters in the way do not count.
-                    if (havPrevious)
+                    if (hasPrevious)
                     {
-                        Vector3 segment = cordHigh - previous;
+                        Vector3 segment = sweepPoint - previous;
                         float segmentLength = segment.magnitude;
                         // Very short segments are skipped because a direction cannot be normalised
                         // from them.
@@ -414,8 +414,8 @@ namespace Ziplines
                 }
                 // Updated for every sample, even skipped ones, so the first checked sample sweeps
                 // from the end zone.
-                previous = cordHigh;
-                havPrevious = true;
+                previous = sweepPoint;
+                hasPrevious = true;
             }
             return true;
         }

@@ -47,11 +47,11 @@ namespace Ziplines
                     // Horizontal distance to the rope must be at most 0.6 m; the comparison is
                     // squared.
                     if (flat.sqrMagnitude > Reach * Reach) continue;
-                    float from = DistanceFromA(path, t);
-                    if (from < PostClearance || from > path.Length - PostClearance) continue;
+                    float fromA = DistanceFromA(path, t);
+                    if (fromA < PostClearance || fromA > path.Length - PostClearance) continue;
 
                     Vector3 velocity = player.GetVelocity();
-                    if (!ZiplineRider.TryGrab(player, rope, from, velocity))
+                    if (!ZiplineRider.TryGrab(player, rope, fromA, velocity))
                     {
                         // A grab that could not be made (a broken rope, no free slot)
                         // must not retry every frame.

@@ -473,8 +473,7 @@ namespace Ziplines
                 }
                 else
                 {
-                    int min;
-                    ZiplineRope which = PickRope(ropes, out min);
+                    ZiplineRope which = PickRope(ropes, out int index);
                     if (which != null)
                     {
                         // Height is from this post to the far end: negative means the ride goes
@@ -488,7 +487,7 @@ namespace Ziplines
                         if (ropes.Count > 1)
                         {
                             // The index is shown counting from one.
-                            s_text.Append("\n<color=#c0c0c0>Rope " + (min + 1) + " of " + ropes.Count +
+                            s_text.Append("\n<color=#c0c0c0>Rope " + (index + 1) + " of " + ropes.Count +
                                 " - look along a rope to choose it</color>");
                         }
                     }
@@ -550,8 +549,7 @@ namespace Ziplines
                     return false;
                 }
 
-                int none;
-                ZiplineRope which = PickRope(GetRopes(s_ropes), out none);
+                ZiplineRope which = PickRope(GetRopes(s_ropes), out _);
                 if (which == null)
                 {
                     ZiplinesPlugin.Say(player, "No rope on this post yet. Hold $KEY_AltPlace and press $KEY_Use to take one to another post.", "No rope here yet", MessageHud.MessageType.Center);

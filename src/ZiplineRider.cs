@@ -360,13 +360,13 @@ namespace Ziplines
             float along = -gravityAccel * m_tangent.y; // Positive when the rope runs downwards in the direction of travel.
 
             // Gravity, opposed by rolling friction and air drag.
-            float down = along;
+            float accel = along;
             // Rolling friction of 0.2 m/s² against the motion, skipped near standstill so the
             // rider doesn't jitter around zero. Drag grows with the square of the speed: at 10 m/s
             // it is 0.35 m/s².
-            if (Mathf.Abs(m_v) > 0.05f) down -= 0.2f * Mathf.Sign(m_v);
-            down -= 0.0035f * m_v * Mathf.Abs(m_v);
-            m_v += down * dt;
+            if (Mathf.Abs(m_v) > 0.05f) accel -= 0.2f * Mathf.Sign(m_v);
+            accel -= 0.0035f * m_v * Mathf.Abs(m_v);
+            m_v += accel * dt;
 
             // Braking also cancels this step's pull of gravity.
             float gravityStep = Mathf.Abs(along) * dt;

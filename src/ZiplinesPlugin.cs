@@ -339,8 +339,8 @@ namespace Ziplines
                 // space. The anchor keeps it so every copy of the post shares it.
                 Vector3 ropePoint = Visuals.DecoratePost(prefab);
                 // A post doesn't hold up other building pieces.
-                var wd = prefab.GetComponent<WearNTear>();
-                if (wd != null) wd.m_supports = false;
+                var wearNTear = prefab.GetComponent<WearNTear>();
+                if (wearNTear != null) wearNTear.m_supports = false;
                 var anchor = prefab.AddComponent<ZiplineAnchor>();
                 anchor.m_localRopePoint = ropePoint;
 
