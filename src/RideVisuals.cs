@@ -277,7 +277,7 @@ public class RideVisuals : MonoBehaviour
         float len0 = (pos1 - pos0).magnitude;
         float len1 = (pos2 - pos1).magnitude;
         // A bone sitting on its parent has no direction to bend, so the chain is left untouched.
-        if (len0 < 1e-4f || len1 < 1e-4f) return; // zero-length chain: do not disturb it
+        if (len0 < 1e-4f || len1 < 1e-4f) return;
 
         // The distance is kept strictly between |len0 - len1| and len0 + len1 so the three lengths
         // always form a triangle and the Acos inputs stay in range. With len0 = 0.3 and len1 =
@@ -296,7 +296,7 @@ public class RideVisuals : MonoBehaviour
         var axis0 = Vector3.Cross(pos2 - pos0, pos1 - pos0);
         // A straight arm gives no bend plane, so the plane through the chord and the pole is used.
         // If that is also degenerate, the arm is left as it is.
-        if (axis0.sqrMagnitude < 1e-8f) axis0 = Vector3.Cross(pos2 - pos0, pole); // straight arm: fall back
+        if (axis0.sqrMagnitude < 1e-8f) axis0 = Vector3.Cross(pos2 - pos0, pole);
         if (axis0.sqrMagnitude < 1e-8f) return;
         axis0.Normalize();
 

@@ -88,7 +88,6 @@ namespace Ziplines
             // or drops ropes; the threshold is compared squared to avoid a square root.
             if ((now - m_knownPoint).sqrMagnitude < 0.05f * 0.05f)
             {
-                // early out
                 return;
             }
             // The old point is kept because ropes are found by the end they had before the move;
